@@ -78,36 +78,4 @@ public static class ArcReceiverMath
     }
 }
 
-// Ordered teardown, driven through delegate seams so it can be tested without Unity.
-public static class CleanupPolicy
-{
-    // Returns true when the caller may destroy the injector. The geometry and
-    // binding phases happen in order; each phase is attempted exactly once, every
-    // failure is reported, and the retain branch is taken when any phase threw.
-    public static bool Run(Action geometry, Action bindings, Action destroy,
-        Action retain, Action<Exception> report)
-    {
-        // Bindings are attempted even when geometry threw, so `report` may run twice. Exceptions
-        // from destroy, retain or report propagate.
-        bool complete = true;
-        try {
-            geometry();
-        } catch (Exception e) {
-            complete = false;
-            report(e);
-        }
-        try {
-            bindings();
-        } catch (Exception e) {
-            complete = false;
-            report(e);
-        }
-        if (complete) {
-            destroy();
-        } else {
-            retain();
-        }
-        return complete;
-    }
-}
 }
