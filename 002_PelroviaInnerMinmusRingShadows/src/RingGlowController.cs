@@ -519,15 +519,15 @@ namespace Pelrovia.InnerMinmus.RingShadows {
                 CloudReason = "not in flight view"; return false; }
             // Samples are cached per exact height until the next rebake clears them.
             if (cloudSamples.TryGetValue(height, out light)) return true;
-            object active = RingShadowsAddon.Read(RingShadowsAddon.TypeNamed("FlightGlobals"), "ActiveVessel");
-            if (active == null || !object.ReferenceEquals(RingShadowsAddon.Read(active, "mainBody"), cloudHost)) {
+            object vessel = RingShadowsAddon.Read(RingShadowsAddon.TypeNamed("FlightGlobals"), "ActiveVessel");
+            if (vessel == null || !object.ReferenceEquals(RingShadowsAddon.Read(vessel, "mainBody"), cloudHost)) {
                 CloudReason = "active vessel not in Kerbin's SOI"; return false; }
-            var method = active.GetType().GetMethod("GetWorldPos3D", Type.EmptyTypes);
+            var method = vessel.GetType().GetMethod("GetWorldPos3D", Type.EmptyTypes);
             if (method == null) {
                 CloudReason = "GetWorldPos3D missing";
                 return false;
             }
-            var tup = method.Invoke(active, null);
+            var tup = method.Invoke(vessel, null);
             D3 q = new D3(Convert.ToDouble(RingShadowsAddon.Read(tup, "x")),
                 Convert.ToDouble(RingShadowsAddon.Read(tup, "y")),
                 Convert.ToDouble(RingShadowsAddon.Read(tup, "z"))) - RingShadowsAddon.Position(cloudHost);

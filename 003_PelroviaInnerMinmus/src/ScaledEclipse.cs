@@ -985,7 +985,7 @@ namespace Pelrovia.InnerMinmus
 					skyRestoreMaterial.SetInt("_StencilComp", (int)CompareFunction.Always);
 					skyRestoreMaterial.SetInt("_StencilOp", (int)StencilOp.Keep);
 					skyRestoreMaterial.SetInt("_StencilWriteMask", 0);
-					skyRestoreMaterial.SetInt("_ColorMask", (int)ColorWriteMask.RGB);
+					skyRestoreMaterial.SetInt("_ColorMask", (int)(ColorWriteMask.Red | ColorWriteMask.Green | ColorWriteMask.Blue));
 					skyRestoreMaterial.DisableKeyword("UNITY_UI_CLIP_RECT");
 					skyRestoreMaterial.DisableKeyword("UNITY_UI_ALPHACLIP");
 				}

@@ -95,6 +95,7 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
+            destroyed = true;
             foreach (var t in transform.children.ToArray()) t.gameObject.DestroyNow();
             foreach (var c in components.ToArray()) c.DestroyNow();
             if (transform.parent != null) transform.parent.children.Remove(transform);
