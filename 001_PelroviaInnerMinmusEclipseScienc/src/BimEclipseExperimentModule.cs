@@ -41,9 +41,12 @@ namespace Pelrovia.InnerMinmus.EclipseScience {
         public override void OnSave(ConfigNode node) {
             base.OnSave(node);
             // Only data[0] is persisted; any further entries added by ReturnData or OnKeep are not
-            // saved.
+            // saved. The game has written the persistent fields before OnSave, so the refreshed
+            // values are set on the node too.
             bimHasData = data.Count > 0;
             if (bimHasData) { bimStoredAmount = data[0].dataAmount; bimStoredSubjectId = data[0].subjectID; }
+            node.SetValue("bimHasData", bimHasData); node.SetValue("bimStoredAmount", bimStoredAmount);
+            node.SetValue("bimStoredSubjectId", bimStoredSubjectId);
         }
 
         public override string GetInfo() {
