@@ -70,6 +70,7 @@ namespace KspHost
             HighLogic.LoadedScene = (GameScenes)Enum.Parse(typeof(GameScenes), scene.GetValue("scene") ?? "FLIGHT", true);
             MapView.MapIsEnabled = scene.GetValue("mapView") == "True";
             if (scene.GetValue("eve") != "False") Shader.Register("EVE/PlanetLight", "_SunPos", "_SunRadius", "_ShadowBodies");
+            else UnityEngine.Object.Destroy(Shader.Find("EVE/PlanetLight"));
             Shader.Register("Terrain/Scaled Planet (RimAerial)", "_MainTex", "_Color");
             FlightGlobals.Bodies.Clear();
             foreach (var b in scene.GetNodes("BODY")) FlightGlobals.Bodies.Add(Body(b));
@@ -261,6 +262,10 @@ namespace KspHost
                     foreach (var cmd in b.Value.Commands)
                     {
                         w.WriteLine("  " + cmd);
+                        var mat = cmd["material"] as Material;
+                        if (mat != null && mat.Values.Any(p => !(p.Value is Texture)))
+                            w.WriteLine("    values " + string.Join(", ", mat.Values.Where(p => !(p.Value is Texture))
+                                .Select(p => p.Key + "=" + Convert.ToString(p.Value, CultureInfo.InvariantCulture))));
                         var mesh = cmd["mesh"] as Mesh;
                         var colors = mesh == null ? null : mesh.colors;
                         if (colors != null && colors.Length > 0)
@@ -277,8 +282,10 @@ namespace KspHost
         /// <summary>Leaves the scene: every object is destroyed, as at a scene change.</summary>
         public void Close()
         {
-            foreach (var o in FrameLoop.Objects.OfType<GameObject>()) UnityEngine.Object.Destroy(o);
-            foreach (var o in FrameLoop.Objects) UnityEngine.Object.Destroy(o);
+            // Newest first: the addons go before the scene objects they put back.
+            foreach (var o in FrameLoop.Objects.OfType<GameObject>().Reverse()) UnityEngine.Object.Destroy(o);
+            // Shaders are assets: they outlive the scene, as in the game.
+            foreach (var o in FrameLoop.Objects.Where(o => !(o is Shader))) UnityEngine.Object.Destroy(o);
             FlightGlobals.Bodies.Clear();
             FlightGlobals.ActiveVessel = null;
         }
