@@ -34,10 +34,7 @@ namespace UnityEngine
 
         /// <summary>Destroys at once: a GameObject takes its components and children along; OnDestroy runs.</summary>
         public static void Destroy(Object o) { if (o != null) o.DestroyNow(); }
-        public static void Destroy(Object o, float delay) { Destroy(o); }
-        public static void DestroyImmediate(Object o) { Destroy(o); }
         internal virtual void DestroyNow() { destroyed = true; Live.Remove(this); }
-        public static void DontDestroyOnLoad(Object o) { }
         /// <summary>A copy of the object: value fields copied, arrays cloned (meshes, materials, textures).</summary>
         public static T Instantiate<T>(T original) where T : Object { return (T)original.CloneObject(); }
         public static Object Instantiate(Object original) { return original.CloneObject(); }
@@ -90,8 +87,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { return components.FirstOrDefault(c => c != null && type.IsInstanceOfType(c)); }
         public T GetComponent<T>() { return components.Where(c => c != null).OfType<T>().FirstOrDefault(); }
         public T[] GetComponents<T>() { return components.Where(c => c != null).OfType<T>().ToArray(); }
-        public T GetComponentInChildren<T>() { return GetComponentsInChildren<T>().FirstOrDefault(); }
-        public T[] GetComponentsInChildren<T>() { return GetComponents<T>().Concat(transform.children.SelectMany(t => t.gameObject.GetComponentsInChildren<T>())).ToArray(); }
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -112,8 +107,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
-        public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(); }
-        public T[] GetComponentsInChildren<T>() { return gameObject.GetComponentsInChildren<T>(); }
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -134,11 +127,6 @@ namespace UnityEngine
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
-    }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float until;
-        public WaitForSeconds(float seconds) { until = Time.time + seconds; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -162,10 +150,9 @@ namespace UnityEngine
                 var top = c.stack.Peek();
                 var current = top.Current;
                 if (current is Coroutine inner && !inner.done) return;
-                if (current is WaitForSeconds wait && Time.time < wait.until) return;
                 if (!top.MoveNext()) { c.stack.Pop(); continue; }
                 if (top.Current is IEnumerator nested) { c.stack.Push(nested); continue; }
-                if (top.Current is Coroutine || top.Current is WaitForSeconds) continue;
+                if (top.Current is Coroutine) continue;
                 return;
             }
             c.done = true;
@@ -177,7 +164,6 @@ namespace UnityEngine
             FrameLoop.Message(this, "OnDestroy");
             base.DestroyNow();
         }
-        public void Invoke(string method, float delay) { FrameLoop.Message(this, method); }
     }
 
     /// <summary>Not Unity's: what the stand-in host calls to run one frame of Unity's messages.</summary>
@@ -243,9 +229,6 @@ namespace UnityEngine
             var ps = p == null ? Vector3.one : p.lossyScale;
             localScale = new Vector3(scale.x / ps.x, scale.y / ps.y, scale.z / ps.z);
         }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int i) { return children[i]; }
-        public Transform Find(string n) { return children.FirstOrDefault(c => c.gameObject.name == n); }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentTransform) if (t == p) return true; return false; }
         public Matrix4x4 localToWorldMatrix
         {
@@ -273,9 +256,7 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
-        public Vector3 InverseTransformVector(Vector3 v) { return worldToLocalMatrix.MultiplyVector(v); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
     }
 
     public static class LayerMask
@@ -291,9 +272,7 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get { return deltaTime; } }
         /// <summary>The stand-in's clock: the frames' time, so that a run is the same every time.</summary>
         public static float realtimeSinceStartup { get { return time; } }
-        public static float unscaledTime { get { return time; } }
-        public static int frameCount { get; private set; }
-        internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
+        internal static void Advance(float dt) { deltaTime = dt; time += dt; }
     }
 
     public static class Debug
