@@ -10,9 +10,7 @@ public class ExperimentResultDialogPage
     public Part host;
     public ScienceData pageData;
     public string title, resultText;
-    public float xmitDataScalar, labDataBoost;
-    public bool showTransmitWarning, showResetOption;
-    public string transmitWarningMessage;
+    public float xmitDataScalar;
     public ScienceLabSearch labSearch;
     public Callback<ScienceData> OnDiscardData, OnKeepData, OnTransmitData, OnSendToLab;
 
@@ -21,9 +19,7 @@ public class ExperimentResultDialogPage
         Callback<ScienceData> onDiscardData, Callback<ScienceData> onKeepData, Callback<ScienceData> onTransmitData,
         Callback<ScienceData> onSendToLab)
     {
-        this.host = host; pageData = experimentData; this.xmitDataScalar = xmitDataScalar; this.labDataBoost = labDataBoost;
-        this.showTransmitWarning = showTransmitWarning; this.transmitWarningMessage = transmitWarningMessage;
-        this.showResetOption = showResetOption; this.labSearch = labSearch;
+        this.host = host; pageData = experimentData; this.xmitDataScalar = xmitDataScalar; this.labSearch = labSearch;
         OnDiscardData = onDiscardData; OnKeepData = onKeepData; OnTransmitData = onTransmitData; OnSendToLab = onSendToLab;
         title = experimentData.title;
         resultText = experimentData.extraResultString;

@@ -31,8 +31,6 @@ public class KSPEvent : Attribute
     /// <summary>Unfocused, only a Kerbal on EVA sees it.</summary>
     public bool externalToEVAOnly = true;
     public bool active = true;
-    /// <summary>Its button state is written to saves (EVENTS) and read back.</summary>
-    public bool isPersistent;
 }
 
 public class PartModule : MonoBehaviour
@@ -51,23 +49,19 @@ public class PartModule : MonoBehaviour
     public virtual void OnSave(ConfigNode node) { }
     public virtual string GetInfo() { return ""; }
 
-    /// <summary>As the game loads a part config's or a save's MODULE node: every field the node names, the
-    /// states of persistent buttons saved under EVENTS, then OnLoad.</summary>
+    /// <summary>As the game loads a part config's or a save's MODULE node: every field the node names, then OnLoad.</summary>
     public void Load(ConfigNode node)
     {
         Fields.Load(node);
-        var saved = node.GetNode("EVENTS");
-        if (saved != null) Events.Load(saved);
         OnLoad(node);
     }
 
-    /// <summary>As the game writes a save's MODULE node: the name, the persistent fields, the persistent
-    /// buttons' states, then OnSave (so fields that OnSave changes are already written).</summary>
+    /// <summary>As the game writes a save's MODULE node: the name, the persistent fields, then OnSave
+    /// (so fields that OnSave changes are already written).</summary>
     public void Save(ConfigNode node)
     {
         if (!node.HasValue("name")) node.AddValue("name", moduleName);
         Fields.Save(node, true);
-        Events.Save(node.AddNode("EVENTS"));
         OnSave(node);
     }
 }
@@ -133,16 +127,14 @@ public class BaseEvent
 {
     public readonly string name;
     public string guiName;
-    public bool guiActive, guiActiveUnfocused, externalToEVAOnly, active, isPersistent;
-    public float unfocusedRange;
+    public bool guiActive, guiActiveUnfocused, active;
     readonly MethodInfo method;
     readonly object host;
     internal BaseEvent(MethodInfo method, KSPEvent a, object host)
     {
         this.method = method; this.host = host; name = method.Name;
         guiName = string.IsNullOrEmpty(a.guiName) ? method.Name : a.guiName;
-        guiActive = a.guiActive; guiActiveUnfocused = a.guiActiveUnfocused; externalToEVAOnly = a.externalToEVAOnly;
-        active = a.active; unfocusedRange = a.unfocusedRange; isPersistent = a.isPersistent;
+        guiActive = a.guiActive; guiActiveUnfocused = a.guiActiveUnfocused; active = a.active;
     }
     /// <summary>What a click on the button does.</summary>
     public void Invoke()
@@ -165,30 +157,4 @@ public class BaseEventList : List<BaseEvent>
     /// <summary>The event of that name, or null.</summary>
     public BaseEvent this[string name] { get { return this.FirstOrDefault(e => e.name == name); } }
 
-    internal void Load(ConfigNode node)
-    {
-        foreach (var e in this)
-        {
-            var n = node.GetNode(e.name);
-            if (n == null) continue;
-            bool b; float f;
-            if (bool.TryParse(n.GetValue("active"), out b)) e.active = b;
-            if (bool.TryParse(n.GetValue("guiActive"), out b)) e.guiActive = b;
-            if (bool.TryParse(n.GetValue("guiActiveUnfocused"), out b)) e.guiActiveUnfocused = b;
-            if (bool.TryParse(n.GetValue("externalToEVAOnly"), out b)) e.externalToEVAOnly = b;
-            if (float.TryParse(n.GetValue("unfocusedRange"), NumberStyles.Float, CultureInfo.InvariantCulture, out f)) e.unfocusedRange = f;
-            if (n.HasValue("guiName")) e.guiName = n.GetValue("guiName");
-        }
-    }
-
-    internal void Save(ConfigNode node)
-    {
-        foreach (var e in this.Where(x => x.isPersistent))
-        {
-            var n = node.AddNode(e.name);
-            n.AddValue("active", e.active); n.AddValue("guiActive", e.guiActive);
-            n.AddValue("guiActiveUnfocused", e.guiActiveUnfocused); n.AddValue("unfocusedRange", e.unfocusedRange);
-            n.AddValue("externalToEVAOnly", e.externalToEVAOnly); n.AddValue("guiName", e.guiName);
-        }
-    }
 }

@@ -2,7 +2,6 @@
 // ScienceSubject, ResearchAndDevelopment (the known subjects) and the container and transmitter interfaces.
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using UnityEngine;
 
 public delegate void Callback<T>(T arg);
@@ -50,10 +49,10 @@ public class ScienceData
 public class ScienceSubject
 {
     public string id, title;
-    public float dataScale, subjectValue, scienceCap, science;
+    public float scienceCap;
     public ScienceSubject(string id, string title, float dataScale, float subjectValue, float scienceCap)
     {
-        this.id = id; this.title = title; this.dataScale = dataScale; this.subjectValue = subjectValue; this.scienceCap = scienceCap;
+        this.id = id; this.title = title; this.scienceCap = scienceCap;
     }
 }
 
@@ -69,11 +68,6 @@ public class ResearchAndDevelopment
         ScienceSubject s = null;
         if (Instance != null && subjectID != null) Instance.subjects.TryGetValue(subjectID, out s);
         return s;
-    }
-
-    public static List<ScienceSubject> GetSubjects()
-    {
-        return Instance != null ? Instance.subjects.Values.ToList() : new List<ScienceSubject>();
     }
 
     /// <summary>Registers a subject (the archive's own copy wins when the id is known) and returns it.</summary>

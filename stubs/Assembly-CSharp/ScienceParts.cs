@@ -71,16 +71,6 @@ public class ModuleScienceExperiment : PartModule
     [KSPEvent(guiActiveUnfocused = true, externalToEVAOnly = true, unfocusedRange = 1.5f, guiName = "Deploy")]
     public void DeployExperimentExternal() { Gather(); }
 
-    [KSPEvent(guiActive = true, guiName = "Reset", active = false)]
-    public void ResetExperiment()
-    {
-        data.Clear();
-        Deployed = false;
-        MoveFx(0f);
-        Debug.Log("[ModuleScienceExperiment " + experimentID + "] reset");
-        UpdateUI();
-    }
-
     /// <summary>Opens the Fx and holds one result of this experiment at the vessel's body and situation.</summary>
     void Gather()
     {
@@ -106,7 +96,6 @@ public class ModuleScienceExperiment : PartModule
     void UpdateUI()
     {
         Events["DeployExperiment"].active = Events["DeployExperimentExternal"].active = !Deployed;
-        Events["ResetExperiment"].active = Deployed;
     }
 }
 

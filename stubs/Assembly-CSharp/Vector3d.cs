@@ -11,8 +11,6 @@ public struct Vector3d
     public double magnitude { get { return Math.Sqrt(x * x + y * y + z * z); } }
     public Vector3d normalized { get { double m = magnitude; return m > 1e-15 ? this / m : zero; } }
     public static double Dot(Vector3d a, Vector3d b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
-    public static Vector3d Cross(Vector3d a, Vector3d b) { return new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x); }
-    public static double Distance(Vector3d a, Vector3d b) { return (a - b).magnitude; }
     public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z); }
     public static Vector3d operator -(Vector3d a, Vector3d b) { return new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z); }
     public static Vector3d operator -(Vector3d a) { return new Vector3d(-a.x, -a.y, -a.z); }

@@ -9,8 +9,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         static int nextId;
@@ -18,7 +16,6 @@ namespace UnityEngine
         readonly int id = ++nextId;
         internal bool destroyed;
         public string name { get; set; }
-        public HideFlags hideFlags { get; set; }
         public Object() { name = ""; Live.Add(this); }
         public int GetInstanceID() { return id; }
         public override string ToString() { return name + " (" + GetType().Name + ")"; }
@@ -61,11 +58,8 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        bool active = true;
         public int layer { get; set; }
-        public string tag { get; set; }
         public Transform transform { get; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -73,9 +67,8 @@ namespace UnityEngine
             foreach (var t in types) AddComponent(t);
         }
         public GameObject gameObject { get { return this; } }
-        public bool activeSelf { get { return active; } }
-        public bool activeInHierarchy { get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
-        public void SetActive(bool value) { active = value; }
+        /// <summary>Nothing in the stand-in deactivates an object, so every one is active.</summary>
+        public bool activeInHierarchy { get { return true; } }
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
@@ -84,7 +77,6 @@ namespace UnityEngine
             return c;
         }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
-        public Component GetComponent(Type type) { return components.FirstOrDefault(c => c != null && type.IsInstanceOfType(c)); }
         public T GetComponent<T>() { return components.Where(c => c != null).OfType<T>().FirstOrDefault(); }
         public T[] GetComponents<T>() { return components.Where(c => c != null).OfType<T>().ToArray(); }
         internal override void DestroyNow()
@@ -103,8 +95,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
-        public string tag { get { return gameObject.tag; } }
-        public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         internal override void DestroyNow()
@@ -141,7 +131,6 @@ namespace UnityEngine
             Step(c);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.done = true; routines.Remove(c); } }
         public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
         internal static void Step(Coroutine c)
         {

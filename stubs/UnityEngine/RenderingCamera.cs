@@ -24,23 +24,17 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000;
         public float fieldOfView { get; set; } = 60;
         public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5;
         public bool allowHDR { get; set; } = true;
         /// <summary>The stand-in's screen is 1920 x 1080 unless the host sets the rectangle.</summary>
         public Rect pixelRect { get; set; } = new Rect(0, 0, 1920, 1080);
         public int pixelWidth { get { return (int)pixelRect.width; } }
         public int pixelHeight { get { return (int)pixelRect.height; } }
         public float aspect { get { return aspectValue > 0 ? aspectValue : pixelHeight > 0 ? pixelWidth / (float)pixelHeight : 1; } set { aspectValue = value; } }
-        public void ResetAspect() { aspectValue = 0; }
         /// <summary>As in Unity: the transform's position and rotation, with camera space looking down -z.</summary>
         public Matrix4x4 cameraToWorldMatrix { get { return Matrix4x4.TRS(transform.position, transform.rotation, new Vector3(1, 1, -1)); } }
-        public Matrix4x4 worldToCameraMatrix { get { return cameraToWorldMatrix.inverse; } }
 
         /// <summary>The enabled cameras on active objects, by depth.</summary>
         public static Camera[] allCameras { get { cameras.RemoveAll(c => c == null); return cameras.Where(c => c.gameObject != null && c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray(); } }
-        public static int allCamerasCount { get { return allCameras.Length; } }
-        /// <summary>The first enabled camera tagged MainCamera.</summary>
-        public static Camera main { get { return allCameras.FirstOrDefault(c => c.tag == "MainCamera"); } }
 
         /// <summary>Not Unity's rendering: fires onPreCull then onPostRender for this camera; an exception is logged, as Unity does.</summary>
         public void Render()
@@ -56,11 +50,6 @@ namespace UnityEngine
         }
         /// <summary>Removes every attachment of the buffer at that event.</summary>
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) { buffers.RemoveAll(p => p.Key == evt && p.Value == buffer); }
-        public void RemoveCommandBuffers(CameraEvent evt) { buffers.RemoveAll(p => p.Key == evt); }
-        public void RemoveAllCommandBuffers() { buffers.Clear(); }
-        /// <summary>The buffers at that event, in the order they were added.</summary>
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) { return buffers.Where(p => p.Key == evt).Select(p => p.Value).ToArray(); }
-        public int commandBufferCount { get { return buffers.Count; } }
         /// <summary>Not Unity's: every attached buffer with its event, in the order they were added.</summary>
         public KeyValuePair<CameraEvent, CommandBuffer>[] CommandBuffers { get { return buffers.ToArray(); } }
     }
@@ -70,7 +59,6 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1;
-        public float range { get; set; } = 10;
         public int cullingMask { get; set; } = -1;
         public LightShadows shadows { get; set; }
         public LightRenderMode renderMode { get; set; }

@@ -11,24 +11,14 @@ namespace UnityEngine.Rendering
     public struct RenderTargetIdentifier
     {
         readonly BuiltinRenderTextureType type;
-        readonly int nameID;
         readonly Texture texture;
-        public RenderTargetIdentifier(BuiltinRenderTextureType type) { this.type = type; nameID = 0; texture = null; }
-        public RenderTargetIdentifier(string name) : this(Shader.PropertyToID(name)) { }
-        public RenderTargetIdentifier(int nameID) { type = BuiltinRenderTextureType.PropertyName; this.nameID = nameID; texture = null; }
-        public RenderTargetIdentifier(Texture texture) { type = BuiltinRenderTextureType.RenderTexture; nameID = 0; this.texture = texture; }
+        public RenderTargetIdentifier(BuiltinRenderTextureType type) { this.type = type; texture = null; }
+        public RenderTargetIdentifier(Texture texture) { type = BuiltinRenderTextureType.RenderTexture; this.texture = texture; }
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) { return new RenderTargetIdentifier(type); }
-        public static implicit operator RenderTargetIdentifier(string name) { return new RenderTargetIdentifier(name); }
-        public static implicit operator RenderTargetIdentifier(int nameID) { return new RenderTargetIdentifier(nameID); }
         public static implicit operator RenderTargetIdentifier(Texture texture) { return new RenderTargetIdentifier(texture); }
-        /// <summary>Not Unity's: what the identifier names.</summary>
-        public BuiltinRenderTextureType Type { get { return type; } }
-        public int NameID { get { return nameID; } }
-        public Texture Texture { get { return texture; } }
         public override string ToString()
         {
-            return type == BuiltinRenderTextureType.RenderTexture ? "texture '" + (texture == null ? "null" : texture.name) + "'"
-                : type == BuiltinRenderTextureType.PropertyName ? "temporary " + Shader.NameOf(nameID) : type.ToString();
+            return type == BuiltinRenderTextureType.RenderTexture ? "texture '" + (texture == null ? "null" : texture.name) + "'" : type.ToString();
         }
     }
 
@@ -44,7 +34,6 @@ namespace UnityEngine.Rendering
             names = Enumerable.Range(0, pairs.Length / 2).Select(i => (string)pairs[2 * i]).ToArray();
             values = Enumerable.Range(0, pairs.Length / 2).Select(i => pairs[2 * i + 1]).ToArray();
         }
-        public string[] Arguments { get { return (string[])names.Clone(); } }
         /// <summary>The argument's value (null when the call has no such argument).</summary>
         public object this[string argument] { get { int i = Array.IndexOf(names, argument); return i < 0 ? null : values[i]; } }
         public override string ToString() { return Kind + "(" + string.Join(", ", names.Select((n, i) => n + "=" + Describe(values[i]))) + ")"; }
@@ -82,21 +71,9 @@ namespace UnityEngine.Rendering
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest) { Blit(source, dest, null); }
         public void Blit(RenderTargetIdentifier source, RenderTargetIdentifier dest, Material mat, int pass = -1) { Record("Blit", "source", source, "dest", dest, "material", mat, "pass", pass); }
         public void SetRenderTarget(RenderTargetIdentifier rt) { Record("SetRenderTarget", "target", rt); }
-        public void ClearRenderTarget(bool clearDepth, bool clearColor, Color backgroundColor) { Record("ClearRenderTarget", "depth", clearDepth, "color", clearColor, "background", backgroundColor); }
-        public void GetTemporaryRT(int nameID, int width, int height, int depthBuffer = 0, FilterMode filter = FilterMode.Point, RenderTextureFormat format = RenderTextureFormat.Default)
-        {
-            Record("GetTemporaryRT", "name", Shader.NameOf(nameID), "width", width, "height", height, "depth", depthBuffer, "filter", filter, "format", format);
-        }
-        public void ReleaseTemporaryRT(int nameID) { Record("ReleaseTemporaryRT", "name", Shader.NameOf(nameID)); }
         public void SetGlobalFloat(string name, float value) { SetGlobalFloat(Shader.PropertyToID(name), value); }
         public void SetGlobalFloat(int nameID, float value) { Record("SetGlobalFloat", "name", Shader.NameOf(nameID), "value", value); }
         public void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(Shader.PropertyToID(name), value); }
         public void SetGlobalVector(int nameID, Vector4 value) { Record("SetGlobalVector", "name", Shader.NameOf(nameID), "value", value); }
-        public void SetGlobalColor(string name, Color value) { SetGlobalColor(Shader.PropertyToID(name), value); }
-        public void SetGlobalColor(int nameID, Color value) { Record("SetGlobalColor", "name", Shader.NameOf(nameID), "value", value); }
-        public void SetGlobalMatrix(string name, Matrix4x4 value) { SetGlobalMatrix(Shader.PropertyToID(name), value); }
-        public void SetGlobalMatrix(int nameID, Matrix4x4 value) { Record("SetGlobalMatrix", "name", Shader.NameOf(nameID), "value", PropertySheet.Copy(value)); }
-        public void SetGlobalTexture(string name, RenderTargetIdentifier value) { SetGlobalTexture(Shader.PropertyToID(name), value); }
-        public void SetGlobalTexture(int nameID, RenderTargetIdentifier value) { Record("SetGlobalTexture", "name", Shader.NameOf(nameID), "value", value); }
     }
 }

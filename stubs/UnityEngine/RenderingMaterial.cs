@@ -1,6 +1,6 @@
 // Stand-in for Unity's Shader, Material and MaterialPropertyBlock: a shader is a name with a property
 // list in a registry that the host and other stand-ins add to (Shader.Register); a material and a block
-// keep the values and keywords set on them; the global shader values are kept too. Nothing compiles
+// keep the values and keywords set on them; global shader values read as unset. Nothing compiles
 // or draws.
 using System;
 using System.Collections.Generic;
@@ -65,8 +65,6 @@ namespace UnityEngine
         public static Shader Find(string name) { Shader s; return name != null && registry.TryGetValue(name, out s) && s != null ? s : null; }
         /// <summary>Set is not Unity's: a host can make a shader unsupported.</summary>
         public bool isSupported { get; set; } = true;
-        /// <summary>Not Unity's: the names of the properties the shader declares.</summary>
-        public string[] PropertyNames { get { return declared.Select(NameOf).OrderBy(n => n, StringComparer.Ordinal).ToArray(); } }
         internal bool Declares(int id) { return declared.Contains(id); }
 
         /// <summary>The same id for the same name for the whole run; ids start at 1.</summary>
@@ -79,12 +77,8 @@ namespace UnityEngine
         }
         internal static string NameOf(int id) { return id > 0 && id < names.Count ? names[id] : "#" + id; }
 
-        public static void SetGlobalFloat(string name, float value) { SetGlobalFloat(PropertyToID(name), value); }
-        public static void SetGlobalFloat(int id, float value) { globals.Set(id, value); }
         public static float GetGlobalFloat(string name) { return GetGlobalFloat(PropertyToID(name)); }
         public static float GetGlobalFloat(int id) { return globals.Float(id); }
-        public static void SetGlobalVector(string name, Vector4 value) { SetGlobalVector(PropertyToID(name), value); }
-        public static void SetGlobalVector(int id, Vector4 value) { globals.Set(id, value); }
         public static Vector4 GetGlobalVector(string name) { return GetGlobalVector(PropertyToID(name)); }
         public static Vector4 GetGlobalVector(int id) { return globals.Vector(id); }
     }
@@ -110,9 +104,7 @@ namespace UnityEngine
         public float GetFloat(int id) { return values.Float(id); }
         /// <summary>As in Unity, an int is kept as a float.</summary>
         public void SetInt(string name, int value) { SetFloat(name, value); }
-        public void SetInt(int id, int value) { SetFloat(id, value); }
         public int GetInt(string name) { return (int)GetFloat(name); }
-        public int GetInt(int id) { return (int)GetFloat(id); }
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int id, Color value) { values.Set(id, value); }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
@@ -148,21 +140,7 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertySheet values = new PropertySheet();
-        public bool isEmpty { get { return values.Count == 0; } }
         public void Clear() { values.Clear(); }
-        public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
-        public void SetFloat(int id, float value) { values.Set(id, value); }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
-        public float GetFloat(int id) { return values.Float(id); }
-        public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
-        public void SetColor(int id, Color value) { values.Set(id, value); }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
-        public Color GetColor(int id) { return values.Color(id); }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
-        public void SetVector(int id, Vector4 value) { values.Set(id, value); }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
-        public Vector4 GetVector(int id) { return values.Vector(id); }
-        public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int id, Texture value) { values.Set(id, value); }
         public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
         public Texture GetTexture(int id) { return values.Texture(id); }

@@ -13,9 +13,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * .5f; }
-        public Vector3 size { get { return extents * 2; } set { extents = value * .5f; } }
-        public Vector3 min { get { return center - extents; } }
-        public Vector3 max { get { return center + extents; } }
         public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * .5f; center = min + extents; }
         public override string ToString() { return "Center: " + center + ", Extents: " + extents; }
     }
@@ -50,7 +47,6 @@ namespace UnityEngine
         public Vector3[] normals { get { return (Vector3[])normalData.Clone(); } set { normalData = Channel(value, normalData, "normals"); } }
         public Vector2[] uv { get { return (Vector2[])uvData[0].Clone(); } set { uvData[0] = Channel(value, uvData[0], "uv"); } }
         public Color[] colors { get { return (Color[])colorData.Clone(); } set { colorData = Channel(value, colorData, "colors"); } }
-        public Color32[] colors32 { get { return colorData.Select(c => (Color32)c).ToArray(); } set { colors = value == null ? null : value.Select(c => (Color)c).ToArray(); } }
         /// <summary>Every sub-mesh's triangles, in order; setting makes one sub-mesh.</summary>
         public int[] triangles { get { return submeshes.SelectMany(s => s).ToArray(); } set { subMeshCount = 1; SetTriangles(value, 0); } }
         public int subMeshCount
@@ -72,7 +68,6 @@ namespace UnityEngine
         }
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices.ToArray(); }
         public void SetUVs(int channel, List<Vector2> uvs) { uvData[channel] = Channel(uvs.ToArray(), uvData[channel], "uv" + (channel + 1)); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(uvData[channel]); }
         public void RecalculateBounds()
         {
             if (points.Length == 0) { bounds = new Bounds(); return; }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Texture, Texture2D and RenderTexture: pixels kept as Color[] (bottom row first,
 // as Unity indexes them), stored as the format would (8-bit formats round to 1/255, one-channel formats
-// keep red), sampled point or bilinear with the wrap modes. A Texture2D has a CPU copy (GetPixel,
+// keep red), sampled point or bilinear with the wrap modes. A Texture2D has a CPU copy (GetPixels,
 // SetPixels, ReadPixels) and the uploaded pixels that Apply makes, which Graphics.Blit reads;
 // LoadImage decodes PNG.
 using System;
@@ -83,11 +83,9 @@ namespace UnityEngine
         /// <summary>False after Apply(_, true) or LoadImage(_, true); then the CPU calls throw, as Unity's do.</summary>
         public override bool isReadable { get { return cpu != null; } }
         Color[] Cpu() { if (cpu == null) throw new InvalidOperationException("Texture '" + name + "' is not readable, the memory for it can not be accessed from scripts."); return cpu; }
-        public Color GetPixel(int x, int y) { return Texel(Cpu(), x, y); }
         public Color GetPixelBilinear(float u, float v) { return Sample(Cpu(), u, v, true); }
         public Color[] GetPixels() { return (Color[])Cpu().Clone(); }
         public Color32[] GetPixels32() { return Cpu().Select(c => (Color32)c).ToArray(); }
-        public void SetPixel(int x, int y, Color color) { Cpu()[Wrap(y, height, wrapModeV) * width + Wrap(x, width, wrapModeU)] = Encode(color); }
         public void SetPixels(Color[] colors)
         {
             var p = Cpu();
@@ -136,7 +134,6 @@ namespace UnityEngine
     {
         static readonly List<RenderTexture> pool = new List<RenderTexture>();
         RenderTextureReadWrite readWrite;
-        bool created;
         public static RenderTexture active { get; set; }
         public RenderTextureFormat format { get; private set; }
         public int depth { get; private set; }
@@ -152,9 +149,8 @@ namespace UnityEngine
                 f == RenderTextureFormat.RFloat || f == RenderTextureFormat.RHalf || f == RenderTextureFormat.R8 || f == RenderTextureFormat.Depth ? 1 : f == RenderTextureFormat.RGB111110Float ? 3 : 4);
         }
         /// <summary>The pixels are made (clear) on Create or first use, and dropped by Release.</summary>
-        public bool Create() { Uploaded(); created = true; return true; }
-        public bool IsCreated() { return created; }
-        public void Release() { uploaded = null; created = false; }
+        public bool Create() { Uploaded(); return true; }
+        public void Release() { uploaded = null; }
         /// <summary>Reuses a released temporary of the same description (its pixels kept, as in Unity), else makes one.</summary>
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
