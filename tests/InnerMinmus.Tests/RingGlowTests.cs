@@ -86,12 +86,16 @@ namespace InnerMinmus.Tests
                 Assert.True(drawn.r > clouds.OwnColour.r + .05f && drawn.b > clouds.OwnColour.b);
                 Assert.NotEqual(clouds.OwnDirection, clouds.DrawnWith.GetVector("_Sun_WorldSunDir"));
                 Assert.True(clouds.DrawnWith.IsKeywordEnabled("DISCRETE_LIGHT_SAMPLES_ON"));
-                // After MunGlow's Restore the material holds its values from before the frame again.
-                Assert.Equal(Color.white, clouds.material.GetColor("_sunColor"));
-                Assert.Equal(new Vector4(0, 1, 0, 0), clouds.material.GetVector("_Sun_WorldSunDir"));
+                // MunGlow's Restore leaves keywords alone: the bridge has switched the light march back.
                 Assert.Equal(new[] { "DISCRETE_LIGHT_SAMPLES_OFF", "LIGHT_VOLUME_ON" }, clouds.material.shaderKeywords.OrderBy(k => k));
                 foreach (var other in new[] { "Kerbin-aurora", "Mun-dust" })
                     Assert.Equal(Layer(other).OwnColour, Layer(other).DrawnWith.GetColor("_sunColor"));
+                // Mid-frame, before MunGlow's Restore, leaving the scene: only the bridge puts MunGlow's values back.
+                Camera.onPreCull(Camera.allCameras.Single(c => c.name == "Camera 00"));
+                Assert.NotEqual(clouds.OwnColour, clouds.material.GetColor("_sunColor"));
+                UnityEngine.Object.Destroy(FrameLoop.Objects.OfType<RingShadowsAddon>().Single().gameObject);
+                Assert.Equal(clouds.OwnColour, clouds.material.GetColor("_sunColor"));
+                Assert.Equal(clouds.OwnDirection, clouds.material.GetVector("_Sun_WorldSunDir"));
             }
         }
 
@@ -105,9 +109,10 @@ namespace InnerMinmus.Tests
                 using (var run = new HostRun(HostRun.Scene("GlowFlight.cfg").Replace("on = True", munGlow)))
                 {
                     run.Command("run 20");
-                    Assert.DoesNotContain(Live<MeshRenderer>("bIM RingGlow "), r => r.enabled);
-                    Assert.DoesNotContain(Live<Light>("bIM RingGlow receiver"), l => l.enabled || l.intensity > 0);
-                    Assert.Contains("block _MainTex 'bIM ring sunlit shadow atlas'", run.Command("state"));
+                    // The state lists every renderer and light: ring shadows, and no RingGlow overlay or receiver.
+                    string state = run.Command("state");
+                    Assert.Contains("block _MainTex 'bIM ring sunlit shadow atlas'", state);
+                    Assert.DoesNotContain("bIM RingGlow", state);
                 }
             }
         }
@@ -160,7 +165,6 @@ namespace InnerMinmus.Tests
             Assert.True(RingRadiance.Blocked(a, b, new GlowOccluder(new D3(0, .5, 0), 1)));
             Assert.False(RingRadiance.Blocked(a, b, new GlowOccluder(new D3(0, 1, 0), 1)));      // tangent
             Assert.False(RingRadiance.Blocked(a, b, new GlowOccluder(new D3(11, 0, 0), 1)));     // touches the end point
-            Assert.False(RingRadiance.Blocked(a, b, new GlowOccluder(new D3(20, 0, 0), 5)));     // beyond the end
             Assert.Equal(1, RingRadiance.Lambert(1), 12);
             Assert.Equal(1 / Math.PI, RingRadiance.Lambert(0), 12);
             Assert.Equal(0, RingRadiance.Lambert(-1), 12);

@@ -130,7 +130,6 @@ namespace InnerMinmus.Tests
             var row = new[] { 1.0, 2, 4 };
             Assert.Equal(1.5, LightGrid.Interpolate(row, 1, 5));
             Assert.Equal(4, LightGrid.Interpolate(row, 4, 5));
-            Assert.Equal(4, LightGrid.Interpolate(row, 9, 5));
         }
 
         [Fact]

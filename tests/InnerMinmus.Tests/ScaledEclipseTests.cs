@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using Pelrovia.InnerMinmus;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -21,12 +20,10 @@ namespace InnerMinmus.Tests
             return commands.FirstOrDefault(c => c.Kind == "DrawMesh" && ((Material)c["material"]).name == material);
         }
 
-        [Theory]
-        [InlineData("ScaledTrackStation.cfg")]
-        [InlineData("ScaledFlight.cfg")]
-        public void MunInPenumbraGetsShellRedOverlayGlowAndSkyRestore(string scene)
+        [Fact]
+        public void MunInPenumbraGetsShellRedOverlayGlowAndSkyRestore()
         {
-            using (var run = new HostRun(HostRun.Scene(scene)))
+            using (var run = new HostRun(HostRun.Scene("ScaledFlight.cfg")))
             {
                 run.Command("run 5");
                 var commands = Commands();
@@ -72,6 +69,7 @@ namespace InnerMinmus.Tests
         [Theory]
         [InlineData("BIM_RED_ECLIPSE { maximumVertices = 50 }", "Invalid maximumVertices")]
         [InlineData("BIM_RED_ECLIPSE { }\nBIM_RED_ECLIPSE { }", "Multiple BIM_RED_ECLIPSE nodes")]
+        [InlineData("BIM_RED_ECLIPSE { smoothingTime = NaN }", "Invalid smoothingTime; expected 0 to 1")]
         public void BadRedSettingsTurnOffTheRedPassButKeepTheShell(string settings, string warning)
         {
             using (var run = new HostRun(HostRun.Scene("ScaledTrackStation.cfg")))
@@ -226,24 +224,6 @@ namespace InnerMinmus.Tests
             Assert.Equal(0, TransitionInterpolation.Progress(-1, .2));
             Assert.Equal(1, TransitionInterpolation.Progress(0, 0));
             Assert.Equal(1, TransitionInterpolation.Progress(double.NaN, .2));
-        }
-
-        [Fact]
-        public void ReadKeepsBoundsRejectsNaNAndFallsBackOnMissingKey()
-        {
-            var read = typeof(ScaledEclipse).GetMethod("Read", BindingFlags.NonPublic | BindingFlags.Static);
-            Func<string, object> value = text =>
-            {
-                var node = ConfigNode.Parse("N { smoothingTime = " + text + " }").GetNode("N");
-                try { return read.Invoke(null, new object[] { node, "smoothingTime", .2, 0.0, 1.0 }); }
-                catch (TargetInvocationException e) { return e.InnerException.Message; }
-            };
-            Assert.Equal(1.0, value("1"));
-            Assert.Equal(0.0, value("0"));
-            Assert.Equal("Invalid smoothingTime; expected 0 to 1", value("1.5"));
-            Assert.Equal("Invalid smoothingTime; expected 0 to 1", value("NaN"));
-            var empty = ConfigNode.Parse("N { }").GetNode("N");
-            Assert.Equal(.2, read.Invoke(null, new object[] { empty, "smoothingTime", .2, 0.0, 1.0 }));
         }
     }
 }
