@@ -101,7 +101,8 @@ namespace Pelrovia.InnerMinmus
   void Apply(object target,CelestialBody body,Vector3d observer,string colourField,string scoreField)
   {
    if(body==null||(body.bodyName!="Mun"&&body.bodyName!="Minmus"))return;
-   // The baseline is captured once per target, so later ticks tint the original colour instead of
+   // The baseline is captured per target and taken again whenever MunGlow has written a value other
+   // than the last one written here, so later ticks tint MunGlow's latest colour instead of
    // compounding on the last tinted one.
    Baseline state=baselines.GetValue(target,key=>{
     // Dead weak targets are pruned only past 128 entries, which keeps the restore list bounded
@@ -109,6 +110,9 @@ namespace Pelrovia.InnerMinmus
     if(touched.Count>128)touched.RemoveAll(b=>!b.Target.IsAlive);
     Baseline b=new Baseline{Colour=(Color)Get(key,colourField),Score=Convert.ToDouble(Get(key,scoreField)),Target=new WeakReference(key),ColourField=colourField,ScoreField=scoreField};
     touched.Add(b);return b;});
+   Color fresh=(Color)Get(target,colourField);double freshScore=Convert.ToDouble(Get(target,scoreField));
+   if(!fresh.Equals(state.LastColour))state.Colour=fresh;
+   if(freshScore!=state.LastScore)state.Score=freshScore;
    RedTransmission t=sample(body,observer);
    Color c=new Color(state.Colour.r*(float)t.R,state.Colour.g*(float)t.G,state.Colour.b*(float)t.B,state.Colour.a);
    Set(target,colourField,c);

@@ -1,5 +1,6 @@
 // Stand-in for the MunGlow mod's AutoLighting: the moons (Mun, Minmus) the sun lights as seen from an
-// observer (Tick fills VisibleBodies) and the reflected light each gives there (ComputeReflectedLights).
+// observer (Tick keeps VisibleBodies, one Reflection per moon while it stays visible) and the
+// reflected light each gives there (ComputeReflectedLights).
 // Plain geometry: a moon's lit fraction is (1 + cos of its phase angle) / 2 and its flux
 // albedo * lit * (radius / distance)^2.
 using System;
@@ -23,11 +24,16 @@ public class AutoLighting
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Tick()
     {
-        VisibleBodies.Clear();
         var sun = Sun.Instance == null ? null : Sun.Instance.sunLight;
-        if (sun == null) return;
-        foreach (var light in Reflect(Observer, -(Vector3d)sun.transform.forward, sun.color * sun.intensity))
-            VisibleBodies.Add(new Reflection { Body = new Moon { Body = light.Source }, CloudColour = light.Colour, CloudScore = light.RawFlux });
+        var lights = sun == null ? new List<LayerLight>() : Reflect(Observer, -(Vector3d)sun.transform.forward, sun.color * sun.intensity);
+        // A moon that stays visible keeps its Reflection, and its values are recomputed in place.
+        VisibleBodies.RemoveAll(r => !lights.Exists(l => l.Source == r.Body.Body));
+        foreach (var light in lights)
+        {
+            var reflection = VisibleBodies.Find(r => r.Body.Body == light.Source);
+            if (reflection == null) VisibleBodies.Add(reflection = new Reflection { Body = new Moon { Body = light.Source } });
+            reflection.CloudColour = light.Colour; reflection.CloudScore = light.RawFlux;
+        }
     }
 
     /// <summary>The light each moon reflects to observer, for sunlight of that colour coming from direction toSun.</summary>

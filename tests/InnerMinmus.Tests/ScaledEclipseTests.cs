@@ -122,6 +122,10 @@ namespace InnerMinmus.Tests
                 Assert.Equal(clear.r, clear.b);
                 var cloud = MunGlow.instance.Lighting.VisibleBodies.Single(r => r.Body.Body.bodyName == "Mun").CloudColour;
                 Assert.True(cloud.r < .9f && cloud.r > cloud.g && cloud.g > cloud.b, cloud.ToString());
+                Sun.Instance.sunLight.intensity = .5f;
+                run.Command("run 1");
+                var dimmed = MunGlow.instance.Lighting.VisibleBodies.Single(r => r.Body.Body.bodyName == "Mun").CloudColour;
+                Assert.Equal(cloud.r * .5f, dimmed.r, 4);
 
                 UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<ScaledEclipse>());
                 Assert.Equal(mun.Colour.r, mun.Colour.b);
