@@ -315,13 +315,12 @@ namespace Pelrovia.InnerMinmus.EclipseScience {
             // getScienceSubject by reflection, whose return is used. Without R&D or that method,
             // the local subject stays.
             if (subject == null) {
-                string stid = DisplayTitle();
-                subject = new ScienceSubject(subjectId, stid, 1f, 1f, bimScienceCap);
+                subject = new ScienceSubject(subjectId, DisplayTitle(), 1f, 1f, bimScienceCap);
                 if (ResearchAndDevelopment.Instance != null) {
-                    var add = typeof(ResearchAndDevelopment).GetMethod("getScienceSubject",
+                    var getScienceSubject = typeof(ResearchAndDevelopment).GetMethod("getScienceSubject",
                         System.Reflection.BindingFlags.Instance
                         | System.Reflection.BindingFlags.NonPublic);
-                    if (add != null) subject = (ScienceSubject)add.Invoke(
+                    if (getScienceSubject != null) subject = (ScienceSubject)getScienceSubject.Invoke(
                         ResearchAndDevelopment.Instance, new object[] { subject });
                 }
             }
@@ -374,8 +373,7 @@ namespace Pelrovia.InnerMinmus.EclipseScience {
             // Without a lab the data is kept silently; a processed result returns through OnKeep.
             if (labs == null || labs.Count == 0) return;
             data.Remove(d);
-            labs[0].StartCoroutine(labs[0].ProcessData(d, new Callback<ScienceData>(
-                (ScienceData processed) => { OnKeep(processed); })));
+            labs[0].StartCoroutine(labs[0].ProcessData(d, new Callback<ScienceData>(OnKeep)));
         }
     }
 }

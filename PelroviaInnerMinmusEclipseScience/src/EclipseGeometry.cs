@@ -74,17 +74,17 @@ namespace Pelrovia.InnerMinmus.EclipseScience {
                 || D3.Dot(toSun, toBody) <= 0) return state;
             // |toSun × toBody| = d·bodyDistance·sin θ, so dividing by both distances gives sin θ
             // for a cheap reject.
-            double separation = D3.Cross(toSun, toBody).Length;
+            double cross = D3.Cross(toSun, toBody).Length;
             // Asin(R/d) is the exact angular radius of a sphere, not a small-angle estimate.
             double sunAngle = Math.Asin(Clamp(sunRadius / d));
             double bodyAngle = Math.Asin(Clamp(occluderRadius / bodyDistance));
-            if (separation / (d * bodyDistance) > sunAngle + bodyAngle) return state;
+            if (cross / (d * bodyDistance) > sunAngle + bodyAngle) return state;
             // Atan2 of the cross length and the dot product gives the angle between the directions
             // in 0..π.
-            double signed = Math.Atan2(separation, D3.Dot(toSun, toBody));
-            double covered = DiscCovered(sunAngle, bodyAngle, signed);
+            double separation = Math.Atan2(cross, D3.Dot(toSun, toBody));
+            double covered = DiscCovered(sunAngle, bodyAngle, separation);
             state.Obscuration = covered;
-            state.Kind = Classify(sunAngle, bodyAngle, signed, covered);
+            state.Kind = Classify(sunAngle, bodyAngle, separation, covered);
             return state;
         }
     }
