@@ -13,7 +13,7 @@ public static class LightGrid
     {
         for (int i = 0; i < samples.Length; i++) {
             // Index 0 is the outer radius and the last index is the inner one.
-            double r = outer - (outer - inner) * (double)i / (samples.Length - 1);
+            double r = outer - (outer - inner) * i / (samples.Length - 1);
             D3 p = origin + direction * r;
             double visible = 1.0;
             if (munRadius > 0.0) {
@@ -31,7 +31,7 @@ public static class LightGrid
     // Linear screen coordinate -> outer-edge-first table index/coordinate.
     public static double Interpolate(double[] samples, int pixel, int width)
     {
-        double f = (double)pixel * (double)(samples.Length - 1) / (width - 1);
+        double f = (double)pixel * (samples.Length - 1) / (width - 1);
         int i = (int)f;
         // A pixel at or past the last table coordinate returns the inner-edge sample.
         if (i >= samples.Length - 1) { return samples[samples.Length - 1]; }

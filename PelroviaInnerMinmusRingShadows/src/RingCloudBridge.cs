@@ -41,7 +41,7 @@ internal sealed class RingCloudBridge : IDisposable
     private static RingCloudBridge current;
 
     private readonly RingGlowController owner;
-    private readonly Type mgType;
+    private readonly Type munGlowType;
     private object harmony;
     private MethodInfo unpatch;
     private bool disposed, failed, attempted, idleReported;
@@ -51,18 +51,18 @@ internal sealed class RingCloudBridge : IDisposable
     private readonly HashSet<string> announcedLayers = new HashSet<string>();
     private readonly RenderOverrides<Material, State> overrides;
 
-    private RingCloudBridge(RingGlowController controller, Type mg)
+    private RingCloudBridge(RingGlowController controller, Type munGlow)
     {
         owner = controller;
-        mgType = mg;
+        munGlowType = munGlow;
         overrides = new RenderOverrides<Material, State>(RestoreState);
     }
 
     // Returns null when MunGlow is absent/incompatible (controller treats it as fail-quiet).
-    public static RingCloudBridge Create(RingGlowController owner, Type mg)
+    public static RingCloudBridge Create(RingGlowController owner, Type munGlow)
     {
         // Dispose unpatches whatever was patched before the failure and clears `current`.
-        var bridge = new RingCloudBridge(owner, mg);
+        var bridge = new RingCloudBridge(owner, munGlow);
         try {
             bridge.Install();
             return bridge;
@@ -89,16 +89,17 @@ internal sealed class RingCloudBridge : IDisposable
         // during a render.
         foreach (var name in new[] { "saved", "rendering", "ownerCamera", "hostName",
             "cloudLightingEnabled", "phaseAdapterAvailable", "eveDirectionId" }) {
-            if (mgType.GetField(name, Flags) == null) { throw new MissingFieldException(mgType.FullName, name); }
+            if (munGlowType.GetField(name, Flags) == null) { throw new MissingFieldException(munGlowType.FullName, name); }
         }
-        var hType = RingShadowsAddon.TypeNamed("HarmonyLib.Harmony");
-        var mType = RingShadowsAddon.TypeNamed("HarmonyLib.HarmonyMethod");
-        if (hType == null || mType == null) { throw new NotSupportedException("loaded Harmony 2 API required"); }
+        var harmonyType = RingShadowsAddon.TypeNamed("HarmonyLib.Harmony");
+        var harmonyMethodType = RingShadowsAddon.TypeNamed("HarmonyLib.HarmonyMethod");
+        if (harmonyType == null || harmonyMethodType == null) { throw new NotSupportedException("loaded Harmony 2 API required"); }
         // Harmony 2's Patch(original, prefix, postfix, transpiler, finalizer) is found by
         // reflection, so no compile-time Harmony reference is needed.
-        var patch = hType.GetMethod("Patch", new[] { typeof(MethodBase), mType, mType, mType, mType });
-        unpatch = hType.GetMethod("UnpatchAll", new[] { typeof(string) });
-        if (patch == null || unpatch == null || mType.GetConstructor(new[] { typeof(MethodInfo) }) == null) {
+        var patch = harmonyType.GetMethod("Patch", new[] { typeof(MethodBase),
+            harmonyMethodType, harmonyMethodType, harmonyMethodType, harmonyMethodType });
+        unpatch = harmonyType.GetMethod("UnpatchAll", new[] { typeof(string) });
+        if (patch == null || unpatch == null || harmonyMethodType.GetConstructor(new[] { typeof(MethodInfo) }) == null) {
             throw new NotSupportedException("Harmony patch ABI changed");
         }
 
@@ -110,20 +111,20 @@ internal sealed class RingCloudBridge : IDisposable
         var pre = new[] { "BeforeApply", null, "BeforeSolar", null, "BeforeRestore" };
         var post = new[] { "AfterApply", "AfterPatch", null, "AfterSolar", null };
         var methods = new MethodInfo[names.Length];
-        for (int i = 0; i < methods.Length; i++) { methods[i] = Required(mgType, names[i]); }
+        for (int i = 0; i < methods.Length; i++) { methods[i] = Required(munGlowType, names[i]); }
         // The argument counts must match the __0..__3 parameters, which Harmony injects by
         // argument index.
         if (methods[0].GetParameters().Length != 1 || methods[1].GetParameters().Length != 4) {
             throw new NotSupportedException("MunGlow cloud method signature changed");
         }
 
-        harmony = Activator.CreateInstance(hType, Id);
+        harmony = Activator.CreateInstance(harmonyType, Id);
         // `current` is set before patching so that patches firing at once find their bridge. If
         // patching throws, Create's Dispose clears it.
         current = this;
         for (int i = 0; i < methods.Length; i++) {
-            var before = pre[i] == null ? null : Activator.CreateInstance(mType, Required(typeof(RingCloudBridge), pre[i]));
-            var after = post[i] == null ? null : Activator.CreateInstance(mType, Required(typeof(RingCloudBridge), post[i]));
+            var before = pre[i] == null ? null : Activator.CreateInstance(harmonyMethodType, Required(typeof(RingCloudBridge), pre[i]));
+            var after = post[i] == null ? null : Activator.CreateInstance(harmonyMethodType, Required(typeof(RingCloudBridge), post[i]));
             // Transpiler and finalizer are not used.
             patch.Invoke(harmony, new object[] { methods[i], before, after, null, null });
         }
@@ -134,7 +135,7 @@ internal sealed class RingCloudBridge : IDisposable
     // ---- reflection seam (MunGlow private state reads) ----------------------
     private static object Instance()
     {
-        return current == null ? null : RingShadowsAddon.Read(current.mgType, "instance");
+        return current == null ? null : RingShadowsAddon.Read(current.munGlowType, "instance");
     }
 
     private static bool Flag(object o, string key)
@@ -267,16 +268,16 @@ internal sealed class RingCloudBridge : IDisposable
         return null;
     }
 
-    private void Bind(object mg, Material mat, object profile, string name, double fallbackHeight)
+    private void Bind(object munGlow, Material mat, object profile, string name, double fallbackHeight)
     {
         // This is set before any rejection, so a rejected attempt also stops CheckIdle.
         attempted = true;
-        if (mg == null || mat == null) { Reject("no MunGlow instance or material", mat); return; }
-        if (!Flag(mg, "rendering")) { Reject("MunGlow not inside its cloud render transaction", mat); return; }
-        if (!Flag(mg, "on")) { Reject("MunGlow master switch OFF", mat); return; }
-        if (Flag(mg, "broken")) { Reject("MunGlow reports broken", mat); return; }
-        if (!Flag(mg, "cloudLightingEnabled")) { Reject("MunGlow cloud lighting OFF", mat); return; }
-        if (Convert.ToString(RingShadowsAddon.Read(mg, "hostName")) != "Kerbin") { Reject("observer host is not Kerbin", mat); return; }
+        if (munGlow == null || mat == null) { Reject("no MunGlow instance or material", mat); return; }
+        if (!Flag(munGlow, "rendering")) { Reject("MunGlow not inside its cloud render transaction", mat); return; }
+        if (!Flag(munGlow, "on")) { Reject("MunGlow master switch OFF", mat); return; }
+        if (Flag(munGlow, "broken")) { Reject("MunGlow reports broken", mat); return; }
+        if (!Flag(munGlow, "cloudLightingEnabled")) { Reject("MunGlow cloud lighting OFF", mat); return; }
+        if (Convert.ToString(RingShadowsAddon.Read(munGlow, "hostName")) != "Kerbin") { Reject("observer host is not Kerbin", mat); return; }
         // Without a profile the body check is skipped.
         if (profile != null && Convert.ToString(RingShadowsAddon.Read(profile, "Body")) != "Kerbin") { Reject("profile body is not Kerbin", mat); return; }
         var excluded = Excluded(profile, name);
@@ -360,26 +361,26 @@ internal sealed class RingCloudBridge : IDisposable
         var nativeDirection = m.GetVector("_Sun_WorldSunDir");
         double fraction;
         D3 mixed;
-        var nd = CloudLightMath.Mix(
+        var direction = CloudLightMath.Mix(
             new D3(nativeDirection.x, nativeDirection.y, nativeDirection.z),
             new D3(nativeColour.r, nativeColour.g, nativeColour.b),
             light, out mixed, out fraction);
 
         // The native alpha is kept.
         m.SetColor("_sunColor", new Color((float)mixed.x, (float)mixed.y, (float)mixed.z, nativeColour.a));
-        var mv = new Vector4((float)nd.x, (float)nd.y, (float)nd.z, 0f);
-        m.SetVector("_Sun_WorldSunDir", mv);
+        var directionVector = new Vector4((float)direction.x, (float)direction.y, (float)direction.z, 0f);
+        m.SetVector("_Sun_WorldSunDir", directionVector);
         if (phase) {
-            m.SetVector(id, mv);   // MunGlow's EVE/scatter direction (same source)
-            var d = m.GetVector("directPhaseFunctionProperties");
-            var mu = m.GetVector("multiplePhaseFunctionProperties");
+            m.SetVector(id, directionVector);   // MunGlow's EVE/scatter direction (same source)
+            var direct = m.GetVector("directPhaseFunctionProperties");
+            var multiple = m.GetVector("multiplePhaseFunctionProperties");
             // Only x and z are broadened; y and w pass through.
-            d.x = (float)CloudLightMath.Broaden(d.x, light.Spread, fraction);
-            d.z = (float)CloudLightMath.Broaden(d.z, light.Spread, fraction);
-            mu.x = (float)CloudLightMath.Broaden(mu.x, light.Spread, fraction);
-            mu.z = (float)CloudLightMath.Broaden(mu.z, light.Spread, fraction);
-            m.SetVector("directPhaseFunctionProperties", d);
-            m.SetVector("multiplePhaseFunctionProperties", mu);
+            direct.x = (float)CloudLightMath.Broaden(direct.x, light.Spread, fraction);
+            direct.z = (float)CloudLightMath.Broaden(direct.z, light.Spread, fraction);
+            multiple.x = (float)CloudLightMath.Broaden(multiple.x, light.Spread, fraction);
+            multiple.z = (float)CloudLightMath.Broaden(multiple.z, light.Spread, fraction);
+            m.SetVector("directPhaseFunctionProperties", direct);
+            m.SetVector("multiplePhaseFunctionProperties", multiple);
         }
         // Once the ring contributes noticeably, switch the light march off in
         // favour of discrete light samples.

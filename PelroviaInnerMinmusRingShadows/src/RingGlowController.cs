@@ -39,14 +39,14 @@ namespace Pelrovia.InnerMinmus.RingShadows {
         internal string CloudReason = "";
 
         public static RingGlowController Create(GameObject owner, string root) {
-            Type mg = RingShadowsAddon.TypeNamed("MunGlow");
-            Type ms = RingShadowsAddon.TypeNamed("MoonSurface");
+            Type munGlow = RingShadowsAddon.TypeNamed("MunGlow");
+            Type moonSurface = RingShadowsAddon.TypeNamed("MoonSurface");
             // The assembly check rejects a same-named type from another assembly.
-            if (mg == null || mg.Assembly.GetName().Name != "MunGlow") {
+            if (munGlow == null || munGlow.Assembly.GetName().Name != "MunGlow") {
                 // Missing MunGlow is a normal configuration, not an error.
                 return null;
             }
-            if (ms == null) {
+            if (moonSurface == null) {
                 Debug.LogWarning(Prefix + "MunGlow surface API unavailable; RingGlow disabled, ring shadows unchanged");
                 return null;
             }
@@ -55,12 +55,12 @@ namespace Pelrovia.InnerMinmus.RingShadows {
             var settings = ReadSettings(path);
             // A value of "false" parses to 0 and disables RingGlow.
             if (Value(settings, "enabled", 1, 0, 1) < .5) return null;
-            return new RingGlowController(owner, mg, ms, settings);
+            return new RingGlowController(owner, munGlow, moonSurface, settings);
         }
 
-        RingGlowController(GameObject gameObject, Type mg, Type ms,
+        RingGlowController(GameObject gameObject, Type munGlow, Type moonSurface,
             Dictionary<string, double> settings) {
-            owner = gameObject; munGlowType = mg; moonSurfaceType = ms;
+            owner = gameObject; munGlowType = munGlow; moonSurfaceType = moonSurface;
             angular = (int)Value(settings, "angularSamples", 16, 8, 64);
             radial = (int)Value(settings, "radialSamples", 2, 1, 4);
             width = (int)Value(settings, "surfaceWidth", 64, 32, 256);
@@ -80,7 +80,7 @@ namespace Pelrovia.InnerMinmus.RingShadows {
             cloudExposure = Value(settings, "cloudExposure", 12, 0, 50);
             cloudCeiling = Value(settings, "maximumCloudIntensity", .12, 0, .5);
             if (Value(settings, "cloudLightingEnabled", 1, 0, 1) > .5)
-                cloudBridge = RingCloudBridge.Create(this, mg);
+                cloudBridge = RingCloudBridge.Create(this, munGlow);
             Debug.Log(Prefix + "MunGlow detected; optional bIM subsystem ready");
         }
 
@@ -159,8 +159,7 @@ namespace Pelrovia.InnerMinmus.RingShadows {
             object sun, object mun, object minmus, double scale) {
             if (disposed || failed) return;
             try {
-                bool target = rings.Count > 0 && kerbin != null && sun != null && MunGlowEnabled();
-                active = target;
+                active = rings.Count > 0 && kerbin != null && sun != null && MunGlowEnabled();
                 if (!active) {
                     SetSurfaces(false);
                     SetLights(0, false);
@@ -458,13 +457,13 @@ namespace Pelrovia.InnerMinmus.RingShadows {
             if (!(flight is bool) || !(bool)flight || mapView is bool && (bool)mapView) {
                 SetLights(0, false); return;
             }
-            object active = RingShadowsAddon.Read(RingShadowsAddon.TypeNamed("FlightGlobals"), "ActiveVessel");
-            if (active == null) { SetLights(0, false); return; }
-            var method = active.GetType().GetMethod("GetWorldPos3D", Type.EmptyTypes);
+            object vessel = RingShadowsAddon.Read(RingShadowsAddon.TypeNamed("FlightGlobals"), "ActiveVessel");
+            if (vessel == null) { SetLights(0, false); return; }
+            var method = vessel.GetType().GetMethod("GetWorldPos3D", Type.EmptyTypes);
             if (method == null) { SetLights(0, false); return; }
-            object tuple = method.Invoke(active, null);
-            D3 observer = new D3(Convert.ToDouble(RingShadowsAddon.Read(tuple, "x")), Convert.ToDouble(
-                RingShadowsAddon.Read(tuple, "y")), Convert.ToDouble(RingShadowsAddon.Read(tuple, "z"))) - centre;
+            object position = method.Invoke(vessel, null);
+            D3 observer = new D3(Convert.ToDouble(RingShadowsAddon.Read(position, "x")), Convert.ToDouble(
+                RingShadowsAddon.Read(position, "y")), Convert.ToDouble(RingShadowsAddon.Read(position, "z"))) - centre;
             ArcBin[] bins = ArcReceiverMath.AccumulateBins(emitters,
                 observer, blockers, angular, radial, groups, receiverExposure);
             // The budget is the sum of every bin's peak channel, so all lights together stay under
@@ -527,11 +526,11 @@ namespace Pelrovia.InnerMinmus.RingShadows {
                 CloudReason = "GetWorldPos3D missing";
                 return false;
             }
-            var tup = method.Invoke(vessel, null);
-            D3 q = new D3(Convert.ToDouble(RingShadowsAddon.Read(tup, "x")),
-                Convert.ToDouble(RingShadowsAddon.Read(tup, "y")),
-                Convert.ToDouble(RingShadowsAddon.Read(tup, "z"))) - RingShadowsAddon.Position(cloudHost);
-            D3 up = CloudLightMath.Unit(q);
+            var position = method.Invoke(vessel, null);
+            D3 offset = new D3(Convert.ToDouble(RingShadowsAddon.Read(position, "x")),
+                Convert.ToDouble(RingShadowsAddon.Read(position, "y")),
+                Convert.ToDouble(RingShadowsAddon.Read(position, "z"))) - RingShadowsAddon.Position(cloudHost);
+            D3 up = CloudLightMath.Unit(offset);
             // A zero offset cannot give a unit vector, so a short result is treated as the host
             // centre.
             if (up.Length < .5) { CloudReason = "observer at host centre"; return false; }
@@ -559,9 +558,9 @@ namespace Pelrovia.InnerMinmus.RingShadows {
             // The Scaled Scenery layer is removed from the mask, so receiver lights do not also
             // fall on it.
             int sceneryLayer = LayerMask.NameToLayer("Scaled Scenery");
-            int scenery = camera.cullingMask;
-            if (sceneryLayer >= 0) scenery &= ~(1 << sceneryLayer);
-            SetLights(scenery, allowed);
+            int mask = camera.cullingMask;
+            if (sceneryLayer >= 0) mask &= ~(1 << sceneryLayer);
+            SetLights(mask, allowed);
         }
 
         public void EndCamera(Camera camera) {

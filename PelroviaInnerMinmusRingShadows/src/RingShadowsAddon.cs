@@ -94,9 +94,9 @@ namespace Pelrovia.InnerMinmus.RingShadows {
  for(int i=rings.Count-1;i>=0;i--){var r=rings[i];if(r.component==null||r.renderer==null){Release(r);rings.RemoveAt(i);}else Paint(r);} 
  }catch(Exception exception){failure=true;Debug.LogError(Prefix+"shadows disabled: "+exception);foreach(var r in rings)Release(r);rings.Clear();}
  }
- void Discover(){Type regType=TypeNamed("Kopernicus.Components.Ring");if(regType==null)return;
+ void Discover(){Type ringType=TypeNamed("Kopernicus.Components.Ring");if(ringType==null)return;
  // Attempted holds only rings that attached successfully, so each is wrapped at most once.
- foreach(var found in Resources.FindObjectsOfTypeAll(regType)){var c=found as Component;if(c==null||BodyName(Read(c,"referenceBody"))!="Kerbin"||attempted.Contains(c.GetInstanceID()))continue;
+ foreach(var found in Resources.FindObjectsOfTypeAll(ringType)){var c=found as Component;if(c==null||BodyName(Read(c,"referenceBody"))!="Kerbin"||attempted.Contains(c.GetInstanceID()))continue;
  var f=c.GetComponent<MeshFilter>();var r=c.GetComponent<MeshRenderer>();if(f==null||f.sharedMesh==null||r==null||r.sharedMaterial==null||!c.gameObject.activeInHierarchy||!r.enabled||!c.transform.IsChildOf(Scaled(kerbin)))continue;
  if(Convert.ToInt32(Read(c,"tiles"))!=0)throw new InvalidOperationException("Kerbin ring tiles must be 0; late config patch missing/overridden");
  var state=new RingState{component=c,filter=f,renderer=r,originalMesh=f.sharedMesh,originalMaterial=r.sharedMaterial};
@@ -114,7 +114,7 @@ namespace Pelrovia.InnerMinmus.RingShadows {
  // index limit.
  if(triangles.Length>65000)throw new InvalidOperationException("ring mesh exceeds supported test topology size");
  r.inner=double.MaxValue;r.outer=0;
- foreach(var vertex in vertices){if(Math.Abs(vertex.y)>1e-4)throw new InvalidOperationException("requires flat tiles=0 ring mesh");double r2=Math.Sqrt(vertex.x*vertex.x+vertex.z*vertex.z);r.inner=Math.Min(r.inner,r2);r.outer=Math.Max(r.outer,r2);}
+ foreach(var vertex in vertices){if(Math.Abs(vertex.y)>1e-4)throw new InvalidOperationException("requires flat tiles=0 ring mesh");double radius=Math.Sqrt(vertex.x*vertex.x+vertex.z*vertex.z);r.inner=Math.Min(r.inner,radius);r.outer=Math.Max(r.outer,radius);}
  if(r.outer<=r.inner)throw new InvalidOperationException("ring has no radial width");
  // Radius must fall linearly from outer at uv.x 0 to inner at uv.x 1, with uv.y equal to uv.x, or
  // the radial profile would not match the texture.
@@ -176,13 +176,13 @@ namespace Pelrovia.InnerMinmus.RingShadows {
  }
  internal static D3 FromV(Vector3 v,double scale){return new D3(v.x*scale,v.y*scale,v.z*scale);}
  void Paint(RingState r){
- D3 k=Position(kerbin),sunDirection=Position(sun)-k;D3 m=mun==null?default(D3):Position(mun)-k,mn=minmus==null?default(D3):Position(minmus)-k;
- double sunRadius=Radius(sun),mr=mun==null?0:Radius(mun),minmusRadius=minmus==null?0:Radius(minmus);
+ D3 k=Position(kerbin),sunDirection=Position(sun)-k;D3 munOffset=mun==null?default(D3):Position(mun)-k,minmusOffset=minmus==null?default(D3):Position(minmus)-k;
+ double sunRadius=Radius(sun),munRadius=mun==null?0:Radius(mun),minmusRadius=minmus==null?0:Radius(minmus);
  // Scaled-space offsets are multiplied by the scale factor to match the body positions.
  var t=r.component.transform;D3 center=FromV(t.position-Scaled(kerbin).position,scaleFactor),u=FromV(t.TransformVector(Vector3.right),scaleFactor),v=FromV(t.TransformVector(Vector3.forward),scaleFactor);
  bool dirty=false;
  for(int y=0;y<height;y++){
- LightGrid.BuildRow(r.lightRow,center,u*r.cos[y]+v*r.sin[y],r.inner,r.outer,sunDirection,sunRadius,m,mr,mn,minmusRadius,strength,floor);
+ LightGrid.BuildRow(r.lightRow,center,u*r.cos[y]+v*r.sin[y],r.inner,r.outer,sunDirection,sunRadius,munOffset,munRadius,minmusOffset,minmusRadius,strength,floor);
  // Linear blend between the two nearest light samples, stored as a 1/4096 step so small changes
  // below one step skip the repaint.
  for(int z=0;z<width;z++){int low=r.radialIndices[z];double fraction=r.radialFractions[z];double level=r.lightRow[low]+(r.lightRow[low+1]-r.lightRow[low])*fraction;int pixel=y*width+z,quantized=(int)(level*4096+.5);
