@@ -18,30 +18,28 @@ namespace Pelrovia.InnerMinmus
             }
 
             var s = Math.Abs(separation);
-            var sun = sunAngle;
-            var caster = casterAngle;
-            if (s >= sun + caster)
+            if (s >= sunAngle + casterAngle)
             {
                 return 0;
             }
 
-            if (s <= Math.Abs(caster - sun))
+            if (s <= Math.Abs(casterAngle - sunAngle))
             {
                 // One disc lies inside the other. Annular case: caster 0.4 and sun 0.5 give
                 // 0.16/0.25 = 0.64.
-                return caster >= sun ? 1 : caster * caster / (sun * sun);
+                return casterAngle >= sunAngle ? 1 : casterAngle * casterAngle / (sunAngle * sunAngle);
             }
 
             var alpha = Math.Acos(RedTransitionMath.Clamp(
-                (s * s + sun * sun - caster * caster) / (2 * s * sun), -1, 1));
+                (s * s + sunAngle * sunAngle - casterAngle * casterAngle) / (2 * s * sunAngle), -1, 1));
             var beta = Math.Acos(RedTransitionMath.Clamp(
-                (s * s + caster * caster - sun * sun) / (2 * s * caster), -1, 1));
+                (s * s + casterAngle * casterAngle - sunAngle * sunAngle) / (2 * s * casterAngle), -1, 1));
             // Lens area where two flat discs overlap, with angular radii treated as planar
             // lengths.
-            var area = sun * sun * alpha + caster * caster * beta -
-                       0.5 * Math.Sqrt(Math.Max(0, (-s + sun + caster) * (s + sun - caster) *
-                                                   (s - sun + caster) * (s + sun + caster)));
-            return RedTransitionMath.Clamp(area / (Math.PI * sun * sun), 0, 1);
+            var area = sunAngle * sunAngle * alpha + casterAngle * casterAngle * beta -
+                       0.5 * Math.Sqrt(Math.Max(0, (-s + sunAngle + casterAngle) * (s + sunAngle - casterAngle) *
+                                                   (s - sunAngle + casterAngle) * (s + sunAngle + casterAngle)));
+            return RedTransitionMath.Clamp(area / (Math.PI * sunAngle * sunAngle), 0, 1);
         }
 
         internal static double Coverage(RedVector toSun, RedVector toCaster, double sunRadius,

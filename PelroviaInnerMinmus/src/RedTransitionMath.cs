@@ -43,41 +43,41 @@ namespace Pelrovia.InnerMinmus
   }
   internal static MunGlowEclipseBridge Create(Func<CelestialBody,Vector3d,RedTransmission> sampler)
   {
-   Type auto=TypeNamed("AutoLighting");
+   Type autoLighting=TypeNamed("AutoLighting");
    // Only a type from the MunGlow assembly counts, so same-named types in other assemblies are
    // ignored.
-   if(auto==null||auto.Assembly.GetName().Name!="MunGlow")return null;
+   if(autoLighting==null||autoLighting.Assembly.GetName().Name!="MunGlow")return null;
    MunGlowEclipseBridge b=new MunGlowEclipseBridge(sampler);
-   try{b.Install(auto);return b;}
+   try{b.Install(autoLighting);return b;}
    catch(Exception e){b.Dispose();Debug.LogWarning("[bIM Eclipse Reflection] unavailable; surface eclipses retained: "+e.GetBaseException().Message);return null;}
   }
-  void Install(Type auto)
+  void Install(Type autoLighting)
   {
    // Only one bridge can be live, because the static patch methods read it from `current`.
    if(current!=null)throw new InvalidOperationException("duplicate reflection bridge");
-   Type H=TypeNamed("HarmonyLib.Harmony"),HM=TypeNamed("HarmonyLib.HarmonyMethod");
-   if(H==null||HM==null)throw new NotSupportedException("Harmony 2 required for optional MunGlow bridge");
-   MethodInfo tick=auto.GetMethod("Tick",Flags,null,Type.EmptyTypes,null);
-   MethodInfo reflected=auto.GetMethod("ComputeReflectedLights",Flags);
-   Type refl=auto.GetNestedType("Reflection",Flags),layer=auto.GetNestedType("LayerLight",Flags);
+   Type harmonyType=TypeNamed("HarmonyLib.Harmony"),harmonyMethodType=TypeNamed("HarmonyLib.HarmonyMethod");
+   if(harmonyType==null||harmonyMethodType==null)throw new NotSupportedException("Harmony 2 required for optional MunGlow bridge");
+   MethodInfo tick=autoLighting.GetMethod("Tick",Flags,null,Type.EmptyTypes,null);
+   MethodInfo reflected=autoLighting.GetMethod("ComputeReflectedLights",Flags);
+   Type reflection=autoLighting.GetNestedType("Reflection",Flags),layer=autoLighting.GetNestedType("LayerLight",Flags);
    // The parameter count is checked because AfterCompute reads the observer from `__args[0]`.
-   if(tick==null||reflected==null||reflected.GetParameters().Length!=3||refl==null||layer==null)
+   if(tick==null||reflected==null||reflected.GetParameters().Length!=3||reflection==null||layer==null)
     throw new NotSupportedException("MunGlow reflected-light ABI changed");
-   foreach(string name in new[]{"VisibleBodies","Observer"})if(Field(auto,name)==null)throw new MissingFieldException(name);
-   foreach(string name in new[]{"Body","CloudColour","CloudScore"})if(Field(refl,name)==null)throw new MissingFieldException(name);
+   foreach(string name in new[]{"VisibleBodies","Observer"})if(Field(autoLighting,name)==null)throw new MissingFieldException(name);
+   foreach(string name in new[]{"Body","CloudColour","CloudScore"})if(Field(reflection,name)==null)throw new MissingFieldException(name);
    foreach(string name in new[]{"Source","Colour","RawFlux"})if(Field(layer,name)==null)throw new MissingFieldException(name);
-   MethodInfo patch=H.GetMethod("Patch",new Type[]{typeof(MethodBase),HM,HM,HM,HM});
-   unpatch=H.GetMethod("UnpatchAll",new[]{typeof(string)});
-   ConstructorInfo prefix=HM.GetConstructor(new[]{typeof(MethodInfo)});
-   if(patch==null||unpatch==null||prefix==null)throw new NotSupportedException("Harmony patch ABI changed");
-   harmony=Activator.CreateInstance(H,new object[]{Id});
+   MethodInfo patch=harmonyType.GetMethod("Patch",new Type[]{typeof(MethodBase),harmonyMethodType,harmonyMethodType,harmonyMethodType,harmonyMethodType});
+   unpatch=harmonyType.GetMethod("UnpatchAll",new[]{typeof(string)});
+   ConstructorInfo harmonyMethod=harmonyMethodType.GetConstructor(new[]{typeof(MethodInfo)});
+   if(patch==null||unpatch==null||harmonyMethod==null)throw new NotSupportedException("Harmony patch ABI changed");
+   harmony=Activator.CreateInstance(harmonyType,new object[]{Id});
    // `current` is set before patching so the hooks can find the bridge on their first call. If a
    // patch throws, Create disposes the bridge, which unpatches and clears `current`.
    current=this;
    // The third argument is Harmony's postfix slot, so these run after MunGlow has written its
    // values.
-   patch.Invoke(harmony,new object[]{tick,null,prefix.Invoke(new object[]{typeof(MunGlowEclipseBridge).GetMethod("AfterTick",Flags)}),null,null});
-   patch.Invoke(harmony,new object[]{reflected,null,prefix.Invoke(new object[]{typeof(MunGlowEclipseBridge).GetMethod("AfterCompute",Flags)}),null,null});
+   patch.Invoke(harmony,new object[]{tick,null,harmonyMethod.Invoke(new object[]{typeof(MunGlowEclipseBridge).GetMethod("AfterTick",Flags)}),null,null});
+   patch.Invoke(harmony,new object[]{reflected,null,harmonyMethod.Invoke(new object[]{typeof(MunGlowEclipseBridge).GetMethod("AfterCompute",Flags)}),null,null});
   }
   static void AfterTick(object __instance)
   {
@@ -244,15 +244,15 @@ namespace Pelrovia.InnerMinmus
     // poles of a latitude-longitude mesh; weighting retains the phase
     // integral without allocating a mesh or sampling point objects.
     double y=1-2*(i+.5)/count,ring=Math.Sqrt(Math.Max(0,1-y*y));
-    double th=i*golden,nx=ring*Math.Cos(th),nz=ring*Math.Sin(th);
+    double theta=i*golden,nx=ring*Math.Cos(theta),nz=ring*Math.Sin(theta);
     RedVector local=new RedVector(nx*moonRadius,y*moonRadius,nz*moonRadius);
-    RedVector ls=sun-local,lo=observer-local;double ds=ls.Length,do_=lo.Length;
+    RedVector toSun=sun-local,toObserver=observer-local;double sunDistance=toSun.Length,observerDistance=toObserver.Length;
     // The normal (nx, y, nz) has unit length, because ring² + y² = 1.
-    double incidence=(nx*ls.X+y*ls.Y+nz*ls.Z)/ds;
-    double emission=(nx*lo.X+y*lo.Y+nz*lo.Z)/do_;
+    double incidence=(nx*toSun.X+y*toSun.Y+nz*toSun.Z)/sunDistance;
+    double emission=(nx*toObserver.X+y*toObserver.Y+nz*toObserver.Z)/observerDistance;
     double weight=Math.Max(0,incidence)*Math.Max(0,emission);
     if(weight<=0)continue;
-    RedTransmission t=RedTransitionMath.Evaluate(ls,caster-local,sunRadius,casterRadius,atmosphere,strength,opticalDepth,umbraFade);
+    RedTransmission t=RedTransitionMath.Evaluate(toSun,caster-local,sunRadius,casterRadius,atmosphere,strength,opticalDepth,umbraFade);
     sum+=weight;r+=weight*t.R;g+=weight*t.G;b+=weight*t.B;full&=t.FullUmbra;
    }
    // When no sample is both lit and visible, the result is unshadowed.
