@@ -24,7 +24,7 @@ namespace Pelrovia.InnerMinmus
 		private const float NearFieldBoundaryScale = 1.06f;
 		private const double DefaultScaleFactor = 6000.0;
 		// CameraEvent.BeforeForwardAlpha: after the opaque scaled surfaces are drawn.
-		private const int EventValue = (int)CameraEvent.BeforeForwardAlpha;
+		private const CameraEvent BufferEvent = CameraEvent.BeforeForwardAlpha;
 		private const float UmbraGlowScaled = 0.25f;
 		private const float FallbackAlbedo = 0.35f;
 		/// <summary>
@@ -143,27 +143,27 @@ namespace Pelrovia.InnerMinmus
 				return;
 			try
 			{
-				Light sun = Sun.Instance != null ? Sun.Instance.sunLight : null;
-				if (sun == null)
+				Light sunLight = Sun.Instance != null ? Sun.Instance.sunLight : null;
+				if (sunLight == null)
 					return;
 
 				// A new Light object means the previous ownership no longer applies.
-				if (sun != localSun)
+				if (sunLight != localSun)
 				{
-					localSun = sun;
+					localSun = sunLight;
 					localOwned = false;
 				}
 
 				Target t = LocalTarget();
-				object sm = t != null ? ScattererModulator(sun) : null;
+				object modulator = t != null ? ScattererModulator(sunLight) : null;
 
-				Color seen = sun.color;
+				Color seen = sunLight.color;
 				// Scatterer stores the colour it last wrote. If the light still holds that colour,
 				// the light shows Scatterer's tint, so its stored original is used as the base.
 				// Otherwise the tint below would be multiplied over Scatterer's.
-				if (sm != null && (bool)smApply.GetValue(sm) && (bool)smStored.GetValue(sm)
-					&& seen == (Color)smLast.GetValue(sm))
-					seen = (Color)smOriginal.GetValue(sm);
+				if (modulator != null && (bool)smApply.GetValue(modulator) && (bool)smStored.GetValue(modulator)
+					&& seen == (Color)smLast.GetValue(modulator))
+					seen = (Color)smOriginal.GetValue(modulator);
 
 				// The base is refreshed only when someone else changed the light. While the light
 				// still holds localWritten, taking it as the base would compound the tint every
@@ -173,8 +173,8 @@ namespace Pelrovia.InnerMinmus
 
 				// Scatterer's modulation is forced to white so that its own extinction is replaced
 				// by this model rather than stacked on it.
-				if (sm != null)
-					smModulation.SetValue(sm, Color.white);
+				if (modulator != null)
+					smModulation.SetValue(modulator, Color.white);
 
 				Color tint = t != null
 					? LocalTint(t, cam.transform.position)
@@ -184,7 +184,7 @@ namespace Pelrovia.InnerMinmus
 				{
 					// Scatterer's modulation has just been reset to white, so the base is written
 					// back even when this class did not own the colour.
-					if (localOwned || sm != null) sun.color = localBase;
+					if (localOwned || modulator != null) sunLight.color = localBase;
 					localOwned = false;
 					return;
 				}
@@ -192,7 +192,7 @@ namespace Pelrovia.InnerMinmus
 				localWritten = new Color(
 					localBase.r * tint.r, localBase.g * tint.g, localBase.b * tint.b,
 					localBase.a);
-				sun.color = localWritten;
+				sunLight.color = localWritten;
 				localOwned = true;
 			}
 			catch (Exception e)
@@ -226,24 +226,24 @@ namespace Pelrovia.InnerMinmus
 				{
 					foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
 					{
-						Type mmType = asm.GetType(
+						Type managerType = asm.GetType(
 							"Scatterer.SunlightModulatorsManager", false);
-						Type smType = asm.GetType(
+						Type modulatorType = asm.GetType(
 							"Scatterer.SunlightModulator", false);
-						if (mmType == null || smType == null)
+						if (managerType == null || modulatorType == null)
 							continue;
 
-						FieldInfo dictField = mmType.GetField("modulatorsDictionary",
+						FieldInfo dictField = managerType.GetField("modulatorsDictionary",
 							BindingFlags.NonPublic | BindingFlags.Static);
-						smOriginal = smType.GetField("originalColor",
+						smOriginal = modulatorType.GetField("originalColor",
 							BindingFlags.NonPublic | BindingFlags.Instance);
-						smModulation = smType.GetField("modulationColor",
+						smModulation = modulatorType.GetField("modulationColor",
 							BindingFlags.NonPublic | BindingFlags.Instance);
-						smLast = smType.GetField("lastModulationColor",
+						smLast = modulatorType.GetField("lastModulationColor",
 							BindingFlags.NonPublic | BindingFlags.Instance);
-						smApply = smType.GetField("applyModulation",
+						smApply = modulatorType.GetField("applyModulation",
 							BindingFlags.NonPublic | BindingFlags.Instance);
-						smStored = smType.GetField("originalColorStored",
+						smStored = modulatorType.GetField("originalColorStored",
 							BindingFlags.NonPublic | BindingFlags.Instance);
 						if (dictField == null || smOriginal == null
 							|| smModulation == null || smLast == null
@@ -290,10 +290,10 @@ namespace Pelrovia.InnerMinmus
 				ScanEveLocalShadows();
 			}
 
-			RedVector sun = Relative(this.sun.position, camera);
-			RedVector kerbin = Relative(this.kerbin.position, camera);
+			RedVector toSun = Relative(sun.position, camera);
+			RedVector toKerbin = Relative(kerbin.position, camera);
 			RedTransmission red = RedTransitionMath.Evaluate(
-				sun, kerbin, this.sun.Radius, this.kerbin.Radius,
+				toSun, toKerbin, sun.Radius, kerbin.Radius,
 				redAtmosphereHeight, redStrength, redOpticalDepth, redUmbraFade,
 				false);
 
@@ -309,13 +309,13 @@ namespace Pelrovia.InnerMinmus
 					supplied = true;
 					continue;
 				}
-				double cov = LocalEclipseMath.Coverage(sun,
-					Relative(c.position, camera), this.sun.Radius, c.Radius);
+				double cov = LocalEclipseMath.Coverage(toSun,
+					Relative(c.position, camera), sun.Radius, c.Radius);
 				extinction *= 1.0 - cov;
 			}
 
-			double direct = LocalEclipseMath.Coverage(sun, kerbin,
-				this.sun.Radius, this.kerbin.Radius);
+			double direct = LocalEclipseMath.Coverage(toSun, toKerbin,
+				sun.Radius, kerbin.Radius);
 
 			Color tint = new Color(
 				(float)LocalEclipseMath.Channel(red.R, extinction, direct),
@@ -749,10 +749,10 @@ namespace Pelrovia.InnerMinmus
 		RedTransmission SampleReflectedMoon(CelestialBody body, Vector3d observer)
 		{
 			if (sun == null || kerbin == null) return RedTransmission.White;
-			Vector3d s3 = sun.position - body.position, k3 = kerbin.position - body.position;
-			Vector3d o3 = observer - body.position;
-			return ReflectedEclipseMath.Average(new RedVector(s3.x,s3.y,s3.z),
-				new RedVector(k3.x,k3.y,k3.z), new RedVector(o3.x,o3.y,o3.z),
+			Vector3d toSun = sun.position - body.position, toKerbin = kerbin.position - body.position;
+			Vector3d toObserver = observer - body.position;
+			return ReflectedEclipseMath.Average(new RedVector(toSun.x,toSun.y,toSun.z),
+				new RedVector(toKerbin.x,toKerbin.y,toKerbin.z), new RedVector(toObserver.x,toObserver.y,toObserver.z),
 				body.Radius, sun.Radius, kerbin.Radius, redAtmosphereHeight,
 				redStrength, redOpticalDepth, redUmbraFade, 96);
 		}
@@ -779,9 +779,9 @@ namespace Pelrovia.InnerMinmus
 				if (scaledCam != cam)
 				{
 					if (scaledCam != null)
-						scaledCam.RemoveCommandBuffer((CameraEvent)EventValue, cb);
+						scaledCam.RemoveCommandBuffer(BufferEvent, cb);
 					scaledCam = cam;
-					scaledCam.AddCommandBuffer((CameraEvent)EventValue, cb);
+					scaledCam.AddCommandBuffer(BufferEvent, cb);
 				}
 				Render(cam);
 			}
@@ -859,19 +859,19 @@ namespace Pelrovia.InnerMinmus
 			Vector3 dir = toSun * (1f / distance);
 			foreach (CelestialBody caster in t.casters)
 			{
-				Vector3 toEcl = caster.scaledBody.transform.position - pos;
+				Vector3 toCaster = caster.scaledBody.transform.position - pos;
 				// When the red pass is on, Kerbin's shadow is widened by the scaled atmosphere
 				// height so the reddened fringe still passes the gate.
-				double scale = redEnabled && caster == kerbin ? redAtmosphereHeight : 0.0;
-				float eclR = (float)((caster.Radius + scale) / factor);
-				float along = Vector3.Dot(toEcl, dir);
+				double atmosphere = redEnabled && caster == kerbin ? redAtmosphereHeight : 0.0;
+				float casterR = (float)((caster.Radius + atmosphere) / factor);
+				float along = Vector3.Dot(toCaster, dir);
 				// A caster on the far side of the body from the sun cannot shade it.
 				if (along <= 0) continue;
-				float perpendicular = (toEcl - dir * along).magnitude;
-				// This is the penumbra's outer radius at the body. It widens by (sunR + eclR) per
+				float perpendicular = (toCaster - dir * along).magnitude;
+				// This is the penumbra's outer radius at the body. It widens by (sunR + casterR) per
 				// unit of caster-to-sun distance, approximated here by distance − along. The
 				// divisor is floored at 1 to avoid dividing by zero or a negative value.
-				float shadowCone = eclR + along * (sunR + eclR)
+				float shadowCone = casterR + along * (sunR + casterR)
 					/ Math.Max(distance - along, 1f);
 				// The body radius gets a 10% margin so the gate opens slightly before the penumbra
 				// touches the limb.
@@ -935,9 +935,9 @@ namespace Pelrovia.InnerMinmus
 				return null;
 			for (int i = 0; i < bodies.Count; i++)
 			{
-				CelestialBody cb = bodies[i];
-				if (cb != null && cb.bodyName == bodyName)
-					return cb;
+				CelestialBody body = bodies[i];
+				if (body != null && body.bodyName == bodyName)
+					return body;
 			}
 			return null;
 		}
@@ -948,7 +948,7 @@ namespace Pelrovia.InnerMinmus
 			Camera.onPreCull -= OnCameraPreCull;
 			RestoreLocalSunlight();
 			if (scaledCam != null && cb != null)
-				scaledCam.RemoveCommandBuffer((CameraEvent)EventValue, cb);
+				scaledCam.RemoveCommandBuffer(BufferEvent, cb);
 			if (cb != null) cb.Release();
 			DisposeSkyBackground();
 			foreach (Target t in targets)
@@ -1082,7 +1082,7 @@ namespace Pelrovia.InnerMinmus
 		Mesh MakeTerrainOverlay(Mesh source, Material material, Transform transform,
 			double radius, out bool fitted)
 		{
-			fitted = false; Mesh child = Instantiate(source);
+			fitted = false; Mesh overlay = Instantiate(source);
 			try
 			{
 				// Only ParallaxScaled materials with displacement enabled get fitted. Anything
@@ -1094,10 +1094,10 @@ namespace Pelrovia.InnerMinmus
 					|| !material.HasProperty("_MaxRadialAltitude")
 					|| material.HasProperty("_DisableDisplacement")
 						&& material.GetFloat("_DisableDisplacement") != 0)
-					return child;
+					return overlay;
 				Texture height = material.GetTexture("_HeightMap");
 				if (height == null || height.width <= 4 || height.height <= 4)
-					return child;
+					return overlay;
 				double low = material.GetFloat("_MinRadialAltitude");
 				double high = material.GetFloat("_MaxRadialAltitude");
 				if (!TerrainOverlayMath.ValidRange(low, high, radius))
@@ -1199,22 +1199,22 @@ namespace Pelrovia.InnerMinmus
 					}
 				}
 				finally { if (readable != null) Destroy(readable); }
-				child.Clear();
+				overlay.Clear();
 				// 16-bit indices only reach 65535 vertices, so larger meshes switch to 32-bit.
-				child.indexFormat = points.Count > 65535
+				overlay.indexFormat = points.Count > 65535
 					? IndexFormat.UInt32 : IndexFormat.UInt16;
-				child.SetVertices(points);
-				child.SetUVs(0, coords);
-				child.subMeshCount = submeshes.Count;
+				overlay.SetVertices(points);
+				overlay.SetUVs(0, coords);
+				overlay.subMeshCount = submeshes.Count;
 				for (int sub = 0; sub < submeshes.Count; sub++)
-					child.SetTriangles(submeshes[sub], sub);
-				child.RecalculateBounds();
+					overlay.SetTriangles(submeshes[sub], sub);
+				overlay.RecalculateBounds();
 				fitted = true;
-				return child;
+				return overlay;
 			}
 			catch (Exception e)
 			{
-				Destroy(child);
+				Destroy(overlay);
 				Debug.LogWarning(Prefix + "terrain overlay fitting unavailable; "
 					+ "original-mesh fallback: " + e.Message);
 				// On any fitting failure an unmodified copy is returned and fitted stays false.
@@ -1349,7 +1349,7 @@ namespace Pelrovia.InnerMinmus
 			Glow g = t.glow;
 			if (g.mesh == null)
 			{
-				g.mesh = (Mesh)UnityEngine.Object.Instantiate(t.tintMesh);
+				g.mesh = UnityEngine.Object.Instantiate(t.tintMesh);
 				g.mesh.name = "bIM umbra glow " + t.body.bodyName;
 				g.mesh.MarkDynamic();
 				g.colours = new Color[t.tintVertices.Length];
@@ -1380,7 +1380,7 @@ namespace Pelrovia.InnerMinmus
 				for (int i = 0; i < g.albedo.Length; i++)
 					g.albedo[i] = readable != null
 						? readable.GetPixelBilinear(uv[i].x, uv[i].y)
-						: new Color(0.35f, 0.35f, 0.35f, 1f);
+						: new Color(FallbackAlbedo, FallbackAlbedo, FallbackAlbedo, 1f);
 			}
 			finally { if (readable != null) Destroy(readable); }
 		}
