@@ -10,7 +10,7 @@ using Xunit;
 
 namespace InnerMinmus.Tests
 {
-    /// <summary>RingGlow (job 6) and ring light on MunGlow's clouds (job 7), on GlowFlight.cfg, and the rules they rest on.</summary>
+    /// <summary>RingGlow and ring light on MunGlow's clouds, on GlowFlight.cfg, and the rules they rest on.</summary>
     public sealed class RingGlowTests : IDisposable
     {
         /// <summary>The plug-in reads RingGlowSettings.cfg beside its Plugins folder: in a test run, beside the test's output folder.</summary>

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace InnerMinmus.Tests
 {
-    /// <summary>Job 5: RingShadowsAddon on Kerbin's ring (scene RingShadows.cfg), and the rules it rests on.</summary>
+    /// <summary>RingShadowsAddon on Kerbin's ring (scene RingShadows.cfg), and the rules it rests on.</summary>
     public sealed class RingShadowsTests
     {
         static string Scene(string from = null, string to = null)
