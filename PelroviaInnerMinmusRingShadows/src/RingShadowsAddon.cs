@@ -59,7 +59,7 @@ namespace Pelrovia.InnerMinmus.RingShadows {
  /// <summary>
  /// If the scene cannot be read, the addon stays active.
  /// </summary>
- void Start(){object scene=Read(TypeNamed("HighLogic"),"LoadedScene");if(scene!=null){int mode=Convert.ToInt32(scene);if(mode!=5&&mode!=7&&mode!=8){Destroy(this);return;}}
+ void Start(){object scene=Read(TypeNamed("HighLogic"),"LoadedScene");if(scene!=null){int mode=Convert.ToInt32(scene);if(mode!=(int)GameScenes.SPACECENTER&&mode!=(int)GameScenes.FLIGHT&&mode!=(int)GameScenes.TRACKSTATION){Destroy(this);return;}}
  LoadSettings();if(!featureEnabled){Destroy(this);return;}
  glow=RingGlowController.Create(gameObject,assetRoot);
  Camera.onPreCull+=BeforeCamera;Camera.onPostRender+=AfterCamera;Debug.Log(Prefix+"ring shadows active");
