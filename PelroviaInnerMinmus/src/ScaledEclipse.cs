@@ -23,7 +23,7 @@ namespace Pelrovia.InnerMinmus
 		/// </summary>
 		private const float NearFieldBoundaryScale = 1.06f;
 		private const double DefaultScaleFactor = 6000.0;
-		// CameraEvent.BeforeForwardAlpha: after the opaque scaled surfaces are drawn.
+		// The eclipse draws run after the opaque scaled surfaces are drawn.
 		private const CameraEvent BufferEvent = CameraEvent.BeforeForwardAlpha;
 		private const float UmbraGlowScaled = 0.25f;
 		private const float FallbackAlbedo = 0.35f;
